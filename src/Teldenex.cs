@@ -643,6 +643,7 @@ namespace FenriRix {
         }
 
         public void SetAttenuator(byte attenuator) {
+            this.mTeldenexState.Attenuator = attenuator;
             ClearReport();
             mBuff[1] = (byte)(CALMELIN_SET | CALMELIN_ATTEN);
             mBuff[2] = 0x01;
