@@ -219,19 +219,15 @@ static void *Generate(void *arg) {
     return NULL;
 }
 
-static MonoMethod *FindMonoIO(const char *signature) {
-    MonoMethodDesc *desc = mono_method_desc_new(signature, 1);
-    MonoMethod *method = mono_method_desc_search_in_class(desc, mono_class_from_name(mono_get_corlib(), "System.IO", "MonoIO"));
-    mono_method_desc_free(desc);
-    return method;
-}
-
 /* Mono's FileStream takes only a handle from Mono's own file layer, so the slave is opened there. */
 static intptr_t MonoOpen(const char *path, int32_t mode, int32_t access, int32_t share, int32_t options) {
     static MonoMethod *open;
-    if (!open)
-        open = FindMonoIO("System.IO.MonoIO:Open(string,System.IO.FileMode,System.IO.FileAccess,"
-                          "System.IO.FileShare,System.IO.FileOptions,System.IO.MonoIOError&)");
+    if (!open) {
+        MonoMethodDesc *desc = mono_method_desc_new("System.IO.MonoIO:Open(string,System.IO.FileMode,"
+            "System.IO.FileAccess,System.IO.FileShare,System.IO.FileOptions,System.IO.MonoIOError&)", 1);
+        open = mono_method_desc_search_in_class(desc, mono_class_from_name(mono_get_corlib(), "System.IO", "MonoIO"));
+        mono_method_desc_free(desc);
+    }
     int32_t error = 0;
     MonoObject *exception = NULL;
     void *args[] = { mono_string_new(mono_domain_get(), path), &mode, &access, &share, &options, &error };
