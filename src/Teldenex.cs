@@ -126,71 +126,75 @@ namespace FenriRix {
             IntPtr deviceInfoSet = HIDImports.SetupDiGetClassDevs(ref HidGuid, null, IntPtr.Zero, DIGCF_DEVICEINTERFACE);
             HIDImports.SP_DEVICE_INTERFACE_DATA deviceInterfaceData = new HIDImports.SP_DEVICE_INTERFACE_DATA();
             deviceInterfaceData.cbSize = Marshal.SizeOf(deviceInterfaceData);
-            // Walks every HID interface until one matches the vendor and a known product ID, or
-            // enumeration runs out.
-            for (; HIDImports.SetupDiEnumDeviceInterfaces(deviceInfoSet, IntPtr.Zero, ref HidGuid, memberIndex, ref deviceInterfaceData); memberIndex++) {
-                // call at least once to get size
-                HIDImports.SP_DEVICE_INTERFACE_DETAIL_DATA deviceDetailData = new HIDImports.SP_DEVICE_INTERFACE_DETAIL_DATA();
-                uint requiredSize = 0;
-                // The first call only fills requiredSize; its failure return is expected and
-                // ignored.
-                HIDImports.SetupDiGetDeviceInterfaceDetail(deviceInfoSet, ref deviceInterfaceData, IntPtr.Zero, 0, out requiredSize, IntPtr.Zero);
+            // The list is destroyed even when an exception leaves the loop.
+            try {
+                // Walks every HID interface until one matches the vendor and a known product ID, or
+                // enumeration runs out.
+                for (; HIDImports.SetupDiEnumDeviceInterfaces(deviceInfoSet, IntPtr.Zero, ref HidGuid, memberIndex, ref deviceInterfaceData); memberIndex++) {
+                    // call at least once to get size
+                    HIDImports.SP_DEVICE_INTERFACE_DETAIL_DATA deviceDetailData = new HIDImports.SP_DEVICE_INTERFACE_DETAIL_DATA();
+                    uint requiredSize = 0;
+                    // The first call only fills requiredSize; its failure return is expected and
+                    // ignored.
+                    HIDImports.SetupDiGetDeviceInterfaceDetail(deviceInfoSet, ref deviceInterfaceData, IntPtr.Zero, 0, out requiredSize, IntPtr.Zero);
 
-                // The detail struct's cbSize must be the native header size, which is 8 for a
-                // 64-bit process and 5 for a 32-bit one, not the managed struct size.
-                deviceDetailData.cbSize = (uint)(IntPtr.Size == 8 ? 8 : 5);
-                if (HIDImports.SetupDiGetDeviceInterfaceDetail(deviceInfoSet, ref deviceInterfaceData, ref deviceDetailData, requiredSize, out requiredSize, IntPtr.Zero)) {
-                    // Opened with no sharing and overlapped, because the FileStream below reads
-                    // asynchronously.
-                    mHandle = HIDImports.CreateFile(deviceDetailData.DevicePath, System.IO.FileAccess.ReadWrite, FileShare.None, IntPtr.Zero, FileMode.Open, HIDImports.EFileAttributes.Overlapped, IntPtr.Zero);
-                    if (!mHandle.IsInvalid) {
-                        HIDImports.HIDD_ATTRIBUTES attributes = new HIDImports.HIDD_ATTRIBUTES();
-                        attributes.Size = Marshal.SizeOf(attributes);
-                        if (HIDImports.HidD_GetAttributes(mHandle.DangerousGetHandle(), ref attributes)) {
-                            if ((attributes.VendorID == VID) &&
-                                ((attributes.ProductID == PID1) ||
-                                (attributes.ProductID == PID2) ||
-                                (attributes.ProductID == PID3) ||
-                                (attributes.ProductID == PID4) ||
-                                (attributes.ProductID == PID5) ||
-                                (attributes.ProductID == PID6) ||
-                                (attributes.ProductID == PID9) ||
-                                (attributes.ProductID == PID10))) {
-                                found = true;
-                                mTeldenexState.DeviceType = attributes.ProductID;
-                                mFoundDevice = true;
-                                // Passing true for isAsync matches the overlapped handle; a
-                                // mismatch makes FileStream reads fail.
-                                mStream = new FileStream(mHandle, FileAccess.ReadWrite, REPORT_LENGTH, true);
-                                // The read loop must be running before any Get call, or the waits
-                                // for mReadDone would only end by timeout.
-                                BeginAsyncRead();
-                                System.Threading.Thread.Sleep(100);
-                                ReadCalibration();
-                                ReadUserSettings();
-                                // Events are enabled only after calibration and settings are read,
-                                // so the first notification carries a full state.
-                                mEnableCalmelinEvents = true;
-                                mTeldenexState.HaveDevice = true;
-                                break;
+                    // The detail struct's cbSize must be the native header size, which is 8 for a
+                    // 64-bit process and 5 for a 32-bit one, not the managed struct size.
+                    deviceDetailData.cbSize = (uint)(IntPtr.Size == 8 ? 8 : 5);
+                    if (HIDImports.SetupDiGetDeviceInterfaceDetail(deviceInfoSet, ref deviceInterfaceData, ref deviceDetailData, requiredSize, out requiredSize, IntPtr.Zero)) {
+                        // Opened with no sharing and overlapped, because the FileStream below reads
+                        // asynchronously.
+                        mHandle = HIDImports.CreateFile(deviceDetailData.DevicePath, System.IO.FileAccess.ReadWrite, FileShare.None, IntPtr.Zero, FileMode.Open, HIDImports.EFileAttributes.Overlapped, IntPtr.Zero);
+                        if (!mHandle.IsInvalid) {
+                            HIDImports.HIDD_ATTRIBUTES attributes = new HIDImports.HIDD_ATTRIBUTES();
+                            attributes.Size = Marshal.SizeOf(attributes);
+                            if (HIDImports.HidD_GetAttributes(mHandle.DangerousGetHandle(), ref attributes)) {
+                                if ((attributes.VendorID == VID) &&
+                                    ((attributes.ProductID == PID1) ||
+                                    (attributes.ProductID == PID2) ||
+                                    (attributes.ProductID == PID3) ||
+                                    (attributes.ProductID == PID4) ||
+                                    (attributes.ProductID == PID5) ||
+                                    (attributes.ProductID == PID6) ||
+                                    (attributes.ProductID == PID9) ||
+                                    (attributes.ProductID == PID10))) {
+                                    found = true;
+                                    mTeldenexState.DeviceType = attributes.ProductID;
+                                    mFoundDevice = true;
+                                    // Passing true for isAsync matches the overlapped handle; a
+                                    // mismatch makes FileStream reads fail.
+                                    mStream = new FileStream(mHandle, FileAccess.ReadWrite, REPORT_LENGTH, true);
+                                    // The read loop must be running before any Get call, or the waits
+                                    // for mReadDone would only end by timeout.
+                                    BeginAsyncRead();
+                                    System.Threading.Thread.Sleep(100);
+                                    ReadCalibration();
+                                    ReadUserSettings();
+                                    // Events are enabled only after calibration and settings are read,
+                                    // so the first notification carries a full state.
+                                    mEnableCalmelinEvents = true;
+                                    mTeldenexState.HaveDevice = true;
+                                    break;
+                                }
+                                else
+                                    mHandle.Close();
                             }
-                            else
-                                mHandle.Close();
                         }
+                    } else {
+                        throw new Exception("SetupDiGetDeviceInterfaceDetail failed on index " + memberIndex);
                     }
-                } else {
-                    throw new Exception("SetupDiGetDeviceInterfaceDetail failed on index " + memberIndex);
                 }
+                // The change event fires here only when no device is found; a successful connect
+                // raises none itself.
+                if (!found) {
+                    mFoundDevice = false;
+                    mTeldenexState.HaveDevice = false;
+                    if (OnTeldenexChanged != null)
+                        OnTeldenexChanged(this, new TeldenexChangedEventArgs(mTeldenexState));
+                }
+            } finally {
+                HIDImports.SetupDiDestroyDeviceInfoList(deviceInfoSet);
             }
-            // The change event fires here only when no device is found; a successful connect
-            // raises none itself.
-            if (!found) {
-                mFoundDevice = false;
-                mTeldenexState.HaveDevice = false;
-                if (OnTeldenexChanged != null)
-                    OnTeldenexChanged(this, new TeldenexChangedEventArgs(mTeldenexState));
-            }
-            HIDImports.SetupDiDestroyDeviceInfoList(deviceInfoSet);
         }
 
         public void Disconnect() {
