@@ -7,8 +7,8 @@ namespace FenriRix {
     /// </summary>
     public class TeldenexChangedEventArgs : EventArgs {
         public TeldenexState TeldenexState;
-        public TeldenexChangedEventArgs(TeldenexState ws) {
-            TeldenexState = ws;
+        public TeldenexChangedEventArgs(TeldenexState state) {
+            TeldenexState = state;
         }
     }
 }
