@@ -237,49 +237,41 @@ namespace FenriRix {
         private bool ParseInput(byte[] buff) {
             // Byte 1 holds the report type; byte 0 is the HID report ID.
             InputReport report = (InputReport)buff[1];
-            int value;
-            long templong;
 
             switch (report) {
                 case InputReport.Status:
                     mTeldenexState.Frequency = ReportToDword(buff);
                     // Byte 7 of a status report is a flag set: 128 is PLL lock, 64 params changed,
                     // 8 RF on, 4 sweep down, 2 repeat.
-                    value = (int)(buff[7] & 128);
-                    if (value != 0)
+                    if ((buff[7] & 128) != 0)
                         mTeldenexState.PLL_Locked = true;
                     else
                         mTeldenexState.PLL_Locked = false;
-                    value = (int)(buff[7] & 8);
-                    if (value != 0)
+                    if ((buff[7] & 8) != 0)
                         mTeldenexState.RF_On = true;
                     else
                         mTeldenexState.RF_On = false;
-                    value = (int)(buff[7] & 4);
                     // A set bit 4 means the sweep runs downward, so SweepDirection true means
                     // upward.
-                    if (value != 0)
+                    if ((buff[7] & 4) != 0)
                         mTeldenexState.SweepDirection = false;
                     else
                         mTeldenexState.SweepDirection = true;
-                    value = (int)(buff[7] & 2);
-                    if (value != 0)
+                    if ((buff[7] & 2) != 0)
                         mTeldenexState.SweepRepeat = true;
                     else
                         mTeldenexState.SweepRepeat = false;
-                    value = (int)(buff[7] & 64);
-                    if (value != 0)
+                    if ((buff[7] & 64) != 0)
                         mTeldenexState.ParamsChanged = true;
                     else
                         mTeldenexState.ParamsChanged = false;
                     // A sweep counts as active if either low bit is set, a single sweep (1) or a
                     // repeating one (2).
-                    value = (int)(buff[7] & 3);
-                    if (value != 0)
+                    if ((buff[7] & 3) != 0)
                         mTeldenexState.SweepActive = true;
                     else
                         mTeldenexState.SweepActive = false;
-                    mTeldenexState.PowerLevel = (int)buff[8];
+                    mTeldenexState.PowerLevel = buff[8];
 
                     break;
                 // Unlike Status, these replies answer a get request, so they release the waiting
@@ -305,16 +297,14 @@ namespace FenriRix {
                     this.mReadDone.Set();
                     break;
                 case InputReport.RFMute:
-                    value = buff[3];
-                    if (value == 0)
+                    if (buff[3] == 0)
                         mTeldenexState.RF_On = false;
                     else
                         mTeldenexState.RF_On = true;
                     this.mReadDone.Set();
                     break;
                 case InputReport.IntOsc:
-                    value = buff[3];
-                    if (value == 0)
+                    if (buff[3] == 0)
                         mTeldenexState.Use_Internal_Reference = false;
                     else
                         mTeldenexState.Use_Internal_Reference = true;
@@ -325,18 +315,17 @@ namespace FenriRix {
                     this.mReadDone.Set();
                     break;
                 case InputReport.MinFreq:
-                    mTeldenexState.RFDevParameters.MinimumFrequency = (int)ReportToDword(buff);
+                    mTeldenexState.RFDevParameters.MinimumFrequency = ReportToDword(buff);
                     this.mReadDone.Set();
                     break;
                 case InputReport.MaxFreq:
-                    mTeldenexState.RFDevParameters.MaximumFrequency = (int)ReportToDword(buff);
+                    mTeldenexState.RFDevParameters.MaximumFrequency = ReportToDword(buff);
                     this.mReadDone.Set();
                     break;
                 case InputReport.SerNum:
                     // The serial number arrives as a 32-bit value from bytes 3 to 6 and is stored
                     // as a decimal string.
-                    templong = ReportToDword(buff);
-                    mTeldenexState.RFDevParameters.CalmelinSerialNumber = templong.ToString();
+                    mTeldenexState.RFDevParameters.CalmelinSerialNumber = ReportToDword(buff).ToString();
                     this.mReadDone.Set();
                     break;
                 // Returning false for unknown report types suppresses the change event for them.
