@@ -707,7 +707,7 @@ namespace FenriRix {
             WriteReport();
         }
         private void ClearReport() {
-            Array.Clear(mBuff, 0, 9);
+            Array.Clear(mBuff, 0, REPORT_LENGTH);
         }
 
         private void DwordToReport(int data) {
